@@ -246,16 +246,16 @@ namespace TalmeNix
                 // ones are registered as plain items with no store entry.
                 if (config.Enabled.Value)
                 {
-                    Items.RegisterShopItem(gun, null, null, Info(gun, GunInfo(config)), config.Price.Value);
+                    LethalLib.Modules.Items.RegisterShopItem(gun, null, null, Info(gun, GunInfo(config)), config.Price.Value);
                     // For AmmoPerPickup 30 and display name AK the text reads '30 rounds for the
                     // AK.', with ' Loaded one round at a time.' added when OneAtATime is set.
-                    Items.RegisterShopItem(ammo, null, null, Info(ammo, $"{config.AmmoPerPickup.Value} rounds for the {config.DisplayName}.{((!config.OneAtATime) ? "" : " Loaded one round at a time.")}\n\n"), config.AmmoPrice.Value);
+                    LethalLib.Modules.Items.RegisterShopItem(ammo, null, null, Info(ammo, $"{config.AmmoPerPickup.Value} rounds for the {config.DisplayName}.{((!config.OneAtATime) ? "" : " Loaded one round at a time.")}\n\n"), config.AmmoPrice.Value);
                     Plugin.Logger.LogInfo($"[{config.Name}] in the store: '{config.DisplayName}' ${config.Price.Value}, '{config.AmmoDisplayName}' ${config.AmmoPrice.Value}");
                 }
                 else
                 {
-                    Items.RegisterItem(gun);
-                    Items.RegisterItem(ammo);
+                    LethalLib.Modules.Items.RegisterItem(gun);
+                    LethalLib.Modules.Items.RegisterItem(ammo);
                     Plugin.Logger.LogInfo("[" + config.Name + "] disabled: registered for saves only, not sold");
                 }
             }

@@ -70,7 +70,7 @@ namespace TalmeNix.Ship
 
         // Shield parts, hidden while someone is on the gun.
         private readonly List<Renderer> shield = new();
-        private static readonly FieldInfo CameraUp = typeof(PlayerControllerB)
+        internal static readonly FieldInfo CameraUp = typeof(PlayerControllerB)
             .GetField("cameraUp", BindingFlags.NonPublic | BindingFlags.Instance)
             ?? typeof(PlayerControllerB).GetField("cameraUp", BindingFlags.Public | BindingFlags.Instance);
 
