@@ -9,7 +9,7 @@ using System.Text.Json.Nodes;
 
 public static class ES3
 {
-    private static readonly JsonSerializerOptions Options = new() { IncludeFields = true };
+    private static readonly JsonSerializerOptions Options = new() { IncludeFields = true, IgnoreReadOnlyProperties = true };
 
     private static JsonObject Read(string filePath) =>
         File.Exists(filePath) && JsonNode.Parse(File.ReadAllText(filePath)) is JsonObject o ? o : new JsonObject();

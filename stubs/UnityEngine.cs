@@ -1002,7 +1002,7 @@ namespace UnityEngine
         }
 
         internal static Type TypeNamed(string name) =>
-            AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name) ?? a.GetType("UnityEngine." + name)).FirstOrDefault(t => t != null)
+            AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name) ?? a.GetType("UnityEngine." + name) ?? a.GetType("Unity.Netcode." + name)).FirstOrDefault(t => t != null)
             ?? throw new InvalidDataException("No type " + name);
 
         /// <summary>Sets a field or property by name from a text value or an object.</summary>
