@@ -1,7 +1,8 @@
 /*
  * The plug-in's jobs, each run through the example host as a player would: the store and its
- * shorthand, the configuration, the guns (firing, piercing, dry fire, reloading, saving), the roof
- * HMG, the RoboDog and the ship's save and reset; then the rules that those jobs rest on.
+ * shorthand, the configuration, the guns (firing, piercing, dry fire, reloading, holding, saving),
+ * the roof HMG, the RoboDog (fetching, recall, sit) and the ship's save and reset; then the rules
+ * that those jobs rest on.
  */
 using System;
 using System.IO;
@@ -194,6 +195,29 @@ public class PluginTests
         Assert.False(scrap.Single(g => g.itemProperties.itemName == "Far").isInShipRoom);
     }
 
+    [Fact]
+    public void TheRoboDogComesBackWhenCalledAndGetsUpOrSitsOnC()
+    {
+        Host h = Start();
+        Order(h, "robodog");
+        h.Do("land");
+        h.Wait(3f);
+        RoboDog dog = Object.FindObjectOfType<RoboDog>();
+        Assert.Contains("recalled", h.Do("robodog"));
+        h.Wait(20f);
+        Assert.Equal(RoboDog.Sit, dog.State.Value);
+        Vector3 at = dog.transform.position;
+        Assert.InRange(at.z, -2f, 2f);
+        string look = FormattableString.Invariant($"look {at.x} 0.3 {at.z}");
+        Assert.Contains("Get up : [C]", h.Do(look));
+        h.Do("key C");
+        h.Wait(0.1f);
+        Assert.Equal(RoboDog.Fetch, dog.State.Value);
+        h.Do("key C");
+        h.Wait(0.1f);
+        Assert.Equal(RoboDog.Sit, dog.State.Value);
+    }
+
     // ------------------------------------------------------------
     // Rules
     // ------------------------------------------------------------
@@ -253,6 +277,21 @@ public class PluginTests
         h.Wait(3f);
         Assert.Equal(8, gun.Loaded);
         Assert.Equal(5, Object.FindObjectOfType<AmmoItem>().RoundsLeft);
+    }
+
+    [Fact]
+    public void TheHoldersHandsArePosedOnTheHeldGunsGrips()
+    {
+        Host h = Start();
+        var (gun, _) = HoldM1911(h);
+        h.Wait(0.1f);
+        GunHold hold = HoldPoses.ByGun["M1911"];
+        Transform[] bones = h.Player.thisPlayerModelArms.GetComponentsInChildren<Transform>();
+        foreach (var (side, pose) in new[] { ("R", hold.right), ("L", hold.left) })
+        {
+            Transform hand = bones.Single(b => b.name == "hand." + side);
+            Assert.InRange(Vector3.Distance(hand.position, gun.transform.TransformPoint(pose.pos)), 0f, 0.01f);
+        }
     }
 
     [Fact]
