@@ -3,8 +3,9 @@
  * stubs/. It starts the network host, loads Plugin as BepInEx would, builds a small world (ship,
  * terminal with its store, a local player with camera and arm rig, the vanilla shotgun and ammo, the
  * main entrance), runs StartOfRound's Awake and Start, and then plays one action a line: terminal
- * text, grabbing, the mouse and keys, looking, moving, waiting, spawning, landing and leaving,
- * saving, resetting the ship and restarting on the same save file. Each action returns what changed.
+ * text, grabbing, the mouse and keys, looking, moving, waiting, spawning enemies, scrap, mud, bee
+ * hives and fire exits, landing and leaving, saving, resetting the ship, restarting on the same save
+ * file and changing a setting. Each action returns what changed.
  */
 using System;
 using System.Collections.Generic;
@@ -212,7 +213,18 @@ public class Host
                 Engine.Step(Frame);
                 break;
             case "wait": Wait(F(1)); break;
-            case "spawn": said = w[1] == "enemy" ? Enemy(w[2], At(3), w.Length > 6 ? int.Parse(w[6]) : 5) : Scrap(w[2], At(3)); break;
+            case "spawn":
+                said = w[1] switch
+                {
+                    "enemy" => Enemy<EnemyAI>(w[2], At(3), w.Length > 6 ? int.Parse(w[6]) : 5),
+                    "unkillable" => Enemy<EnemyAI>(w[2], At(3), 5, e => e.enemyType.canDie = false),
+                    "oldbird" => Enemy<RadMechAI>("Old Bird", At(2), 5),
+                    "mud" => Mud(At(2), F(5), F(6)),
+                    "hive" => Hive(At(2)),
+                    "fireexit" => FireExit(At(2)),
+                    _ => Scrap(w[2], At(3)),
+                };
+                break;
             case "land":
                 Round.inShipPhase = false;
                 Round.shipHasLanded = true;
@@ -235,6 +247,11 @@ public class Host
                 said = "A new world on " + saveFile + ".";
                 break;
             case "status": said = Status(); break;
+            case "set":
+                Object.FindObjectOfType<Plugin>().Config[w[1], w[2]].SetSerializedValue(w[3]);
+                Engine.Step(Frame);
+                said = $"[{w[1]}] {w[2]} = {w[3]}";
+                break;
             default: said = Type(line.Trim()); break;
         }
         string changed = Report();
@@ -313,15 +330,16 @@ public class Host
         for (float t = 0f; t < seconds; t += Frame) Engine.Step(Frame);
     }
 
-    private string Enemy(string name, Vector3 at, int hp)
+    private string Enemy<T>(string name, Vector3 at, int hp, Action<T> set = null) where T : EnemyAI
     {
         GameObject obj = Child(null, name, at);
         obj.SetActive(false);
         obj.AddComponent<NetworkObject>();
-        EnemyAI enemy = obj.AddComponent<EnemyAI>();
+        T enemy = obj.AddComponent<T>();
         enemy.enemyType = ScriptableObject.CreateInstance<EnemyType>();
         enemy.enemyType.enemyName = name;
         enemy.enemyHP = hp;
+        set?.Invoke(enemy);
         BoxCollider hit = Box(obj.transform, "HitArea", new Vector3(0f, 1f, 0f), new Vector3(0.8f, 2f, 0.8f), 19);
         hit.isTrigger = true;
         hit.gameObject.AddComponent<EnemyAICollisionDetect>().mainScript = enemy;
@@ -346,6 +364,33 @@ public class Host
         obj.GetComponent<NetworkObject>().Spawn();
         Engine.Step(Frame);
         return $"{name} dropped at {at}.";
+    }
+
+    /// <summary>A mud patch, the game's quicksand trigger, sx by sz metres.</summary>
+    private string Mud(Vector3 at, float sx, float sz)
+    {
+        BoxCollider box = Box(null, "Mud", at + Vector3.up * 0.5f, new Vector3(sx, 1f, sz));
+        box.isTrigger = true;
+        box.gameObject.AddComponent<QuicksandTrigger>();
+        return $"Mud {sx} by {sz} m at {at}.";
+    }
+
+    /// <summary>A bee hive lying on the ground, never held, with its bees round it.</summary>
+    private string Hive(Vector3 at)
+    {
+        Scrap("Hive", at);
+        GrabbableObject hive = Object.FindObjectsOfType<GrabbableObject>().Last(g => g.itemProperties.itemName == "Hive");
+        hive.hasBeenHeld = false;
+        Enemy<RedLocustBees>("Bees", at, 5, b => (b.hive, b.lastKnownHivePosition) = (hive, at));
+        return $"A bee hive with its bees at {at}.";
+    }
+
+    /// <summary>An outside entrance that is not the main one.</summary>
+    private string FireExit(Vector3 at)
+    {
+        EntranceTeleport exit = Child(null, "EntranceTeleportB", at).AddComponent<EntranceTeleport>();
+        exit.entranceId = Object.FindObjectsOfType<EntranceTeleport>().Length - 1;
+        return $"A fire exit at {at}.";
     }
 
     // ------------------------------------------------------------
@@ -395,6 +440,8 @@ public class Host
                 lines.Add($"{e.enemyType.enemyName}: HP {was} -> {e.enemyHP}{(e.isEnemyDead ? ", dead" : "")}");
             shownHp[e] = e.enemyHP;
         }
+        foreach (EnemyAI e in shownHp.Keys.Where(e => e == null).ToList())
+            if (shownHp.Remove(e)) lines.Add($"{e.enemyType.enemyName} is gone");
         return string.Join("\n", lines);
     }
 }

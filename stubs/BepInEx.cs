@@ -2,7 +2,8 @@
  * STAND-IN for the BepInEx mod loader (BepInEx, BepInEx.Configuration, BepInEx.Logging), which no
  * registry serves. A plug-in is a behaviour that a host adds to an object, as the loader does; it
  * gets its Info (the DLL's path), a logger that writes to the console, and a ConfigFile named after
- * its GUID in Paths.ConfigPath (by default the DLL's own folder) that Bind reads and writes.
+ * its GUID in Paths.ConfigPath (by default the DLL's own folder) that Bind reads and writes. An entry
+ * raises SettingChanged when its value changes, as the loader's do.
  */
 using System;
 using System.Collections.Generic;
@@ -83,12 +84,30 @@ namespace BepInEx.Configuration
         public string Description { get; internal set; }
         public abstract object BoxedValue { get; }
         public object DefaultValue { get; internal set; }
+
+        /// <summary>Sets the value from its text, as in the file or a settings menu.</summary>
+        public abstract void SetSerializedValue(string value);
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
-        public T Value { get; set; }
+        private T value;
+
+        /// <summary>Setting a different value raises SettingChanged.</summary>
+        public T Value
+        {
+            get => value;
+            set
+            {
+                if (EqualityComparer<T>.Default.Equals(this.value, value)) return;
+                this.value = value;
+                SettingChanged?.Invoke(this, EventArgs.Empty);
+            }
+        }
+
+        public event EventHandler SettingChanged;
         public override object BoxedValue => Value;
+        public override void SetSerializedValue(string text) => Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
     }
 
     /// <summary>An ini-style file: [Section] headers, "## description" lines, then "Key = value".</summary>
@@ -98,6 +117,8 @@ namespace BepInEx.Configuration
         private readonly List<ConfigEntryBase> entries = new();
 
         public string ConfigFilePath { get; }
+
+        public ConfigEntryBase this[string section, string key] => entries.Single(e => e.Section == section && e.Key == key);
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
@@ -120,7 +141,7 @@ namespace BepInEx.Configuration
         {
             var entry = new ConfigEntry<T> { Section = section, Key = key, Description = description, DefaultValue = defaultValue, Value = defaultValue };
             if (read.TryGetValue((section, key), out string text))
-                try { entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
+                try { entry.SetSerializedValue(text); }
                 catch (FormatException) { }
             entries.Add(entry);
             Save();

@@ -1,8 +1,8 @@
 /*
  * The plug-in's jobs, each run through the example host as a player would: the store and its
  * shorthand, the configuration, the guns (firing, piercing, dry fire, reloading, holding, saving),
- * the roof HMG, the RoboDog (fetching, recall, sit) and the ship's save and reset; then the rules
- * that those jobs rest on.
+ * the roof HMG (firing, armour, re-mounting), the RoboDog (fetching, recall, sit) and the ship's save
+ * and reset; then the rules that those jobs rest on, the RoboDog's hazards and entrances among them.
  */
 using System;
 using System.IO;
@@ -24,13 +24,13 @@ public class PluginTests
     private static string folder;
 
     /// <summary>A new world on a new save file; the first loads the plug-in with a changed .cfg file
-    /// (Vector disabled, M1911 at $250).</summary>
+    /// (Vector disabled, M1911 at $250, the HMG's armour pools at 1).</summary>
     private static Host Start()
     {
         if (folder == null)
         {
             folder = Directory.CreateTempSubdirectory("talmenix").FullName;
-            File.WriteAllText(Path.Combine(folder, "TalmeNix.cfg"), "[Vector]\nEnabled = false\n\n[M1911]\nPrice = 250\n");
+            File.WriteAllText(Path.Combine(folder, "TalmeNix.cfg"), "[Vector]\nEnabled = false\n\n[M1911]\nPrice = 250\n\n[ShipHMG]\nOldBirdArmor = 1\nUnkillableArmor = 1\n");
             Paths.ConfigPath = folder;
         }
         return new Host(Path.Combine(folder, Guid.NewGuid() + ".es3"));
@@ -182,6 +182,50 @@ public class PluginTests
     }
 
     [Fact]
+    public void TheRoofHmgWearsDownTheArmourOfAnOldBirdAndOfAnEnemyThatCannotDie()
+    {
+        Host h = Start();
+        Order(h, "hmg left");
+        h.Do("land");
+        h.Do("move 0 0 -1.2");
+        h.Do("look 0 3.8 -1.5");
+        h.Do("key E");
+        h.Do("wait 0.1");
+        h.Do("look 0 1 -20");
+        foreach (var (spawn, name, breaksDown) in new[] { ("oldbird", "Old Bird", true), ("unkillable Jester", "Jester", false) })
+        {
+            h.Do($"spawn {spawn} 0 0 -20");
+            EnemyAI enemy = Enemy(name);
+            h.Do("mouse down");
+            h.Do("mouse up");
+            Assert.False(enemy.isEnemyDead);
+            h.Do("mouse down");
+            string fired = h.Do("wait 0.5") + h.Do("mouse up");
+            // Out of armour, an Old Bird breaks down over a few blasts before the host kills it; the
+            // other is destroyed at once.
+            Assert.Equal((5, !breaksDown), (enemy.enemyHP, fired.Contains(name + " is gone")));
+            h.Do("wait 5");
+            Assert.True(enemy == null);
+        }
+    }
+
+    [Fact]
+    public void ChangingAMountSettingMovesTheMountedGunWithoutRespawningIt()
+    {
+        Host h = Start();
+        Order(h, "hmg left");
+        ShipHmg hmg = Object.FindObjectOfType<ShipHmg>();
+        Vector3 was = hmg.transform.position;
+        try
+        {
+            h.Do("set ShipHMG MountOffsetLeft 0,0.5,0");
+            Assert.Same(hmg, Object.FindObjectOfType<ShipHmg>());
+            Assert.InRange(Vector3.Distance(hmg.transform.position, was + Vector3.up * 0.5f), 0f, 0.01f);
+        }
+        finally { h.Do("set ShipHMG MountOffsetLeft 0,0,0"); }
+    }
+
+    [Fact]
     public void TheRoboDogFetchesScrapNearTheEntranceIntoTheShip()
     {
         Host h = Start();
@@ -221,6 +265,53 @@ public class PluginTests
     // ------------------------------------------------------------
     // Rules
     // ------------------------------------------------------------
+    [Fact]
+    public void TheRoboDogWalksRoundMudAndAHiveAndLeavesTheScrapInThem()
+    {
+        Host h = Start();
+        Order(h, "robodog");
+        h.Do("spawn mud 0.8 0 19 4 4");
+        h.Do("spawn scrap InMud 0.8 0 19");
+        h.Do("spawn hive -14 0 38");
+        h.Do("spawn scrap ByHive -13 0 39");
+        h.Do("spawn scrap Bottles 0 0 38");
+        h.Do("spawn scrap Cans -28 0 38");
+        h.Do("land");
+        RoboDog dog = Object.FindObjectOfType<RoboDog>();
+        for (int i = 0; i < 600; i++)
+        {
+            h.Wait(0.1f);
+            Vector3 at = dog.transform.position;
+            Assert.False(Mathf.Abs(at.x - 0.8f) < 2f && Mathf.Abs(at.z - 19f) < 2f, $"in the mud at {at}");
+            Assert.False(Vector3.Distance(at, new Vector3(-14f, 0f, 38f)) < 4f, $"by the hive at {at}");
+        }
+        GrabbableObject[] scrap = Object.FindObjectsOfType<GrabbableObject>();
+        bool InShip(string name) => scrap.Single(g => g.itemProperties.itemName == name).isInShipRoom;
+        Assert.Equal((true, true, false, false), (InShip("Bottles"), InShip("Cans"), InShip("InMud"), InShip("ByHive")));
+    }
+
+    [Fact]
+    public void TheRoboDogTakesMainEntranceScrapFirstAndFireExitScrapAfter()
+    {
+        Host h = Start();
+        Order(h, "robodog");
+        h.Do("spawn fireexit 25 0 0");
+        h.Do("spawn scrap ByExit 23 0 0");
+        h.Do("spawn scrap Bottles 0 0 38");
+        h.Do("land");
+        RoboDog dog = Object.FindObjectOfType<RoboDog>();
+        GrabbableObject[] scrap = Object.FindObjectsOfType<GrabbableObject>();
+        GrabbableObject exit = scrap.Single(g => g.itemProperties.itemName == "ByExit"), main = scrap.Single(g => g.itemProperties.itemName == "Bottles");
+        for (int i = 0; main.transform.parent != dog.transform; i++)
+        {
+            Assert.True(i < 300, "the main entrance scrap was never taken");
+            h.Wait(0.1f);
+            Assert.NotEqual(dog.transform, exit.transform.parent);
+        }
+        h.Wait(40f);
+        Assert.True(exit.isInShipRoom && main.isInShipRoom);
+    }
+
     [Fact]
     public void ShipPieceOrdersAreRefusedWhenPoorCancelledOnDenyAndNotSoldTwice()
     {

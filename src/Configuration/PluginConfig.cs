@@ -5,7 +5,9 @@
  * ship's heavy machine guns and the robot dog. A gun's Name is both its bundle folder and its
  * HoldPoses key, so it is fixed here and not a setting.
  */
+using System;
 using BepInEx.Configuration;
+using TalmeNix.Ship;
 
 namespace TalmeNix.Configuration
 {
@@ -116,6 +118,11 @@ namespace TalmeNix.Configuration
             CoolPerSecond = file.Bind(s, "CoolPerSecond", 0.25f, "Heat lost per second while not firing.");
             Range = file.Bind(s, "Range", 150f, "How far a round flies, in metres.");
             EnemyDamage = file.Bind(s, "EnemyDamage", 0.34f, "Damage per round; fractions add up over rounds on the same enemy.");
+            // A mount setting changed while the game runs moves the host's mounted guns to it.
+            EventHandler remount = (_, _) => { if (TgmManager.Instance != null && TgmManager.Instance.IsServer) TgmManager.Instance.Remount(); };
+            MountInset.SettingChanged += remount;
+            MountOffsetLeft.SettingChanged += remount;
+            MountOffsetRight.SettingChanged += remount;
         }
     }
 
