@@ -247,6 +247,7 @@ public class Host
                 said = "A new world on " + saveFile + ".";
                 break;
             case "status": said = Status(); break;
+            case "quit": Terminal.QuitTerminal(); said = "You walk away from the terminal."; break;
             case "set":
                 Object.FindObjectOfType<Plugin>().Config[w[1], w[2]].SetSerializedValue(w[3]);
                 Engine.Step(Frame);

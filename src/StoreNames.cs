@@ -1,8 +1,9 @@
 /*
  * Turns a typed order line into an index into the Gun table, an ammo flag and an amount. Read
  * lowercases the line, splits it into words and drops a leading "buy", then hands the words, run
- * together, to Find. If that fails and the last word is a short number, Read retries without that
- * word and keeps the number as the amount. Find holds no state. It checks exact names before
+ * together, to Find; when the last word is a short number, that first try takes exact names only.
+ * If it fails and the last word is a short number, Read retries without that word and keeps the
+ * number as the amount. Find holds no state. It checks exact names before
  * prefixes and plain gun names before the reload names that AmmoNames builds, so the first hit in
  * table order wins.
  */
@@ -74,8 +75,9 @@ namespace TalmeNix {
             if (words.Count == 0 || words.Count > 5) return false;
 
             // The joined line is tried before any number is split off, so "ak 47" reads as the gun
-            // ak47 rather than "ak" with an amount of 47.
-            if (Find(string.Concat(words), out gun, out ammo)) return true;
+            // ak47 rather than "ak" with an amount of 47. With a number last it must be a whole
+            // name, so "ak 4" is not read as the start of "ak47".
+            if (Find(string.Concat(words), out gun, out ammo, words.Count < 2 || !IsNumber(words[words.Count - 1]))) return true;
             // At least two words are required, so a lone number is never read as an amount and the
             // words never become empty.
             if (words.Count < 2 || !IsNumber(words[words.Count - 1])) return false;
@@ -100,7 +102,7 @@ namespace TalmeNix {
             foreach (var extra in AmmoExtra[g]) yield return extra;
         }
 
-        static bool Find(string key, out int gun, out bool ammo) {
+        static bool Find(string key, out int gun, out bool ammo, bool prefixes = true) {
             gun = -1;
             ammo = false;
             if (key.Length < 2) return false;
@@ -119,7 +121,7 @@ namespace TalmeNix {
                         return true;
                     }
             // Then a fragment of three or more letters that opens a name.
-            if (key.Length < 3) return false;
+            if (key.Length < 3 || !prefixes) return false;
             for (int g = 0; g < Gun.Length; g++)
                 foreach (var name in Gun[g])
                     if (name.StartsWith(key)) {

@@ -372,6 +372,10 @@ public class Terminal : NetworkBehaviour
         screenText.text = TextPostProcess(node.displayText, node);
     }
 
+    /// <summary>The player walks away from the terminal.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void QuitTerminal(bool syncTerminalInUse = true) { }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private string TextPostProcess(string modifiedDisplayText, TerminalNode node) => modifiedDisplayText
         .Replace("[variableAmount]", playerDefinedAmount.ToString())

@@ -313,7 +313,7 @@ public class PluginTests
     }
 
     [Fact]
-    public void ShipPieceOrdersAreRefusedWhenPoorCancelledOnDenyAndNotSoldTwice()
+    public void ShipPieceOrdersAreRefusedWhenPoorCancelledOnDenyOrLeavingAndNotSoldTwice()
     {
         Host h = Start();
         h.Terminal.groupCredits = 500;
@@ -321,6 +321,9 @@ public class PluginTests
         h.Terminal.groupCredits = 5000;
         h.Do("hmg right");
         Assert.Contains("Cancelled", h.Do("deny"));
+        h.Do("hmg right");
+        h.Do("quit");
+        Assert.DoesNotContain("Ordered", h.Do("crew"));
         Assert.Equal(5000, h.Terminal.groupCredits);
         Order(h, "hmg right");
         Assert.Contains("already installed", h.Do("hmg right"));

@@ -34,7 +34,7 @@ namespace TalmeNix.Items
         /// <summary>
         /// Fractional damage carried over between rounds, per enemy, shared by every gun.
         /// </summary>
-        private static readonly Dictionary<ulong, float> Bank = new();
+        private static readonly Dictionary<NetworkObject, float> Bank = new();
 
         private int pendingLoad = -1;
         private bool triggerDown, dryClicked, reloading;
@@ -316,10 +316,10 @@ namespace TalmeNix.Items
             if (!enemyRef.TryGet(out NetworkObject no)) return;
             EnemyAI enemy = no.GetComponent<EnemyAI>();
             if (enemy == null || enemy.isEnemyDead) return;
-            Bank.TryGetValue(no.NetworkObjectId, out float banked);
+            Bank.TryGetValue(no, out float banked);
             banked += Mathf.Max(0f, Cfg.EnemyDamage.Value);
             int whole = Mathf.FloorToInt(banked + 0.0001f);
-            Bank[no.NetworkObjectId] = banked - whole;
+            Bank[no] = banked - whole;
             if (whole > 0) enemy.HitEnemyServerRpc(whole, playerId, true, -1);
         }
 

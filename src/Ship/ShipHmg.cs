@@ -75,13 +75,14 @@ namespace TalmeNix.Ship
             ?? typeof(PlayerControllerB).GetField("cameraUp", BindingFlags.Public | BindingFlags.Instance);
 
         // Fractional damage carried over between rounds, per enemy, shared by both guns.
-        private static readonly Dictionary<ulong, float> Bank = new();
+        private static readonly Dictionary<NetworkObject, float> Bank = new();
 
         // Enemies that cannot be killed normally soak hits in armour instead of HP.
         // Tracked on the host only, where every shot lands, and keyed by the enemy's
-        // network id so the two guns share one pool per enemy.
-        private static readonly Dictionary<ulong, float> Armor = new();
-        private static readonly HashSet<ulong> Breaking = new();
+        // network object so the two guns share one pool per enemy. Its network id is
+        // not the key, as the id of a despawned enemy is handed on to a new one.
+        private static readonly Dictionary<NetworkObject, float> Armor = new();
+        private static readonly HashSet<NetworkObject> Breaking = new();
 
         // Placed at the centre of one of the room's long walls, facing out along
         // the width axis and hung from the roof. One gun per wall.
@@ -628,7 +629,7 @@ namespace TalmeNix.Ship
         {
             if (!enemyRef.TryGet(out var no)) return;
             var enemy = no.GetComponent<EnemyAI>();
-            if (enemy == null || enemy.isEnemyDead || Breaking.Contains(no.NetworkObjectId)) return;
+            if (enemy == null || enemy.isEnemyDead || Breaking.Contains(no)) return;
 
             ulong id = no.NetworkObjectId;
             float dmg = Mathf.Max(0f, Cfg.EnemyDamage.Value);
@@ -637,16 +638,16 @@ namespace TalmeNix.Ship
             bool oldBird = enemy is RadMechAI;
             if (oldBird || !enemy.enemyType.canDie)
             {
-                if (!Armor.TryGetValue(id, out float left))
+                if (!Armor.TryGetValue(no, out float left))
                     left = oldBird ? Cfg.OldBirdArmor.Value : Cfg.UnkillableArmor.Value;
                 left -= dmg;
-                Armor[id] = left;
+                Armor[no] = left;
                 Log($"HOST AP hit {enemy.enemyType.enemyName}#{id}: armor left {left:0.#}");
                 if (left > 0f) return;
 
                 // Once, ever. Without this every round past zero would run the
                 // whole kill again.
-                Breaking.Add(id);
+                Breaking.Add(no);
                 if (oldBird) BreakOldBirdClientRpc(enemyRef);
                 else
                 {
@@ -659,11 +660,11 @@ namespace TalmeNix.Ship
 
             // Fractions add up and land as whole hits: ten rounds at 0.34 is
             // 3.4, not 0 from truncating each one.
-            Bank.TryGetValue(id, out float acc);
+            Bank.TryGetValue(no, out float acc);
             acc += dmg;
             int whole = Mathf.FloorToInt(acc + 0.0001f);
             acc -= whole;
-            Bank[id] = acc;
+            Bank[no] = acc;
             Log($"HOST damage {enemy.enemyType.enemyName}#{id}: +{dmg:0.##} -> {whole} HP now, HP was {enemy.enemyHP}");
             if (whole > 0) enemy.HitEnemyServerRpc(whole, -1, true, -1);
         }

@@ -3,7 +3,8 @@
  * to the store's own buy page. A typed ship-piece name either shows a status reply or sets pending
  * and asks for confirmation. The next input that starts with "c" sends the buy request to the
  * host, and one that starts with "d" cancels. A second hook adds the ship pieces to the store page
- * text. pending is static, so the confirmation state carries from one input to the next.
+ * text. pending is static, so the confirmation state carries from one input to the next, and a
+ * third hook drops it when the player leaves the terminal.
  */
 using System;
 using System.Text;
@@ -194,6 +195,12 @@ internal static class TerminalPatch
 			? string.Format("Ordered the RoboDog for ${0}.\nIt is in the ship and collects scrap by itself when landed.\nType ROBODOG to call it back. Look at it and press C to sit.\n\n", price)
 			: string.Format("Ordered the {0} for ${1}.\nIt is mounted on the ship roof.\n\n", name, price));
 	}
+
+	// An order left unconfirmed at the terminal is cancelled, so a later input that starts with "c"
+	// does not buy it.
+	[HarmonyPatch("QuitTerminal")]
+	[HarmonyPostfix]
+	private static void Quit() => pending = -1;
 
 	[HarmonyPatch("TextPostProcess")]
 	[HarmonyPrefix]
