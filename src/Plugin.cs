@@ -8,26 +8,13 @@
  * finger rotations.
  */
 using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
-using GameNetcodeStuff;
 using HarmonyLib;
-using LethalLib.Modules;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
-using System.Security.Cryptography;
 using TalmeNix.Configuration;
-using Unity;
-using Unity.Collections;
-using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using UnityEngine.Scripting;
-using UnityEngine.Serialization;
-using Object = UnityEngine.Object;
 
 namespace TalmeNix;
 

@@ -1038,21 +1038,6 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode { Off, On }
 }
 
-namespace UnityEngine.Scripting
-{
-    internal class PreserveAttribute : System.Attribute { }
-}
-
-namespace UnityEngine.Serialization
-{
-    internal class FormerlySerializedAsAttribute : System.Attribute { }
-}
-
-namespace Unity.Collections
-{
-    internal struct NativeArray { }
-}
-
 namespace UnityEngine.SceneManagement
 {
     public struct Scene { }

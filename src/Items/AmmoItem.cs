@@ -5,8 +5,6 @@
  * shrinks by the same amount, so the shown count stays right during the round trip. Save data that
  * arrives before spawn is held and applied by the server at spawn.
  */
-using BepInEx.Configuration;
-using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 
