@@ -248,7 +248,7 @@ namespace TalmeNix
                     LethalLib.Modules.Items.RegisterShopItem(gun, null, null, Info(gun, GunInfo(config)), config.Price.Value);
                     // For AmmoPerPickup 30 and display name AK the text reads '30 rounds for the
                     // AK.', with ' Loaded one round at a time.' added when OneAtATime is set.
-                    LethalLib.Modules.Items.RegisterShopItem(ammo, null, null, Info(ammo, $"{config.AmmoPerPickup.Value} rounds for the {config.DisplayName}.{((!config.OneAtATime) ? "" : " Loaded one round at a time.")}\n\n"), config.AmmoPrice.Value);
+                    LethalLib.Modules.Items.RegisterShopItem(ammo, null, null, Info(ammo, $"{config.AmmoPerPickup.Value} rounds for the {config.DisplayName}.{(config.OneAtATime ? " Loaded one round at a time." : "")}\n\n"), config.AmmoPrice.Value);
                     Plugin.Logger.LogInfo($"[{config.Name}] in the store: '{config.DisplayName}' ${config.Price.Value}, '{config.AmmoDisplayName}' ${config.AmmoPrice.Value}");
                 }
                 else
@@ -302,9 +302,9 @@ namespace TalmeNix
             {
                 looked = true;
                 ScanNodeProperties node = g.GetComponentInChildren<ScanNodeProperties>(true);
-                scan = ((!(node != null)) ? null : node.GetComponent<Collider>());
+                scan = node != null ? node.GetComponent<Collider>() : null;
             }
-            if (!(scan == null))
+            if (scan != null)
             {
                 bool loose = !g.isHeld && !g.isPocketed && !g.isHeldByEnemy;
                 // Writes and logs only when the state changes, so calling this every frame costs
@@ -328,8 +328,8 @@ namespace TalmeNix
         /// </summary>
         private static string GunInfo(GunConfig g)
         {
-            string fire = (g.FullAuto.Value ? "full auto" : ((!g.OneAtATime) ? "semi-auto" : (GunFeel.All[Array.IndexOf(Plugin.Cfg.Guns, g)].lever ? "lever action" : "revolver")));
-            return $"{g.DisplayName}: {g.MagSize.Value} rounds, {fire}, " + $"{g.EnemyDamage.Value:0.##} damage per hit{((!g.Pierces.Value) ? "" : ", passes through enemies")}.\n" + "Uses " + g.AmmoDisplayName + " (buy separately). Reload with [R].\n\n";
+            string fire = g.FullAuto.Value ? "full auto" : !g.OneAtATime ? "semi-auto" : GunFeel.All[Array.IndexOf(Plugin.Cfg.Guns, g)].lever ? "lever action" : "revolver";
+            return $"{g.DisplayName}: {g.MagSize.Value} rounds, {fire}, " + $"{g.EnemyDamage.Value:0.##} damage per hit{(g.Pierces.Value ? ", passes through enemies" : "")}.\n" + "Uses " + g.AmmoDisplayName + " (buy separately). Reload with [R].\n\n";
         }
 
         /// <summary>
@@ -367,9 +367,9 @@ namespace TalmeNix
             NoAmmo = shotgun.noAmmoSFX;
             ReloadStart = shotgun.gunReloadSFX;
             ReloadEnd = shotgun.gunReloadFinishSFX;
-            SfxGroup = ((!(shotgun.gunShootAudio != null)) ? null : shotgun.gunShootAudio.outputAudioMixerGroup);
+            SfxGroup = shotgun.gunShootAudio != null ? shotgun.gunShootAudio.outputAudioMixerGroup : null;
             // The barrel falls back to the shotgun's own transform when it has no ray point.
-            Transform vanillaBarrel = ((!(shotgun.shotgunRayPoint != null)) ? shotgun.transform : shotgun.shotgunRayPoint);
+            Transform vanillaBarrel = shotgun.shotgunRayPoint != null ? shotgun.shotgunRayPoint : shotgun.transform;
             if (shotgun.gunShootParticle != null)
             {
                 FlashPrefab = shotgun.gunShootParticle.gameObject;
@@ -440,7 +440,7 @@ namespace TalmeNix
         /// </summary>
         public static void SetUpAudio(AudioSource src, float maxDistance)
         {
-            if (!(src == null))
+            if (src != null)
             {
                 src.playOnAwake = false;
                 src.spatialBlend = 1f;
@@ -469,8 +469,7 @@ namespace TalmeNix
             string[] p = s.Split(',');
             float F(int i)
             {
-                float r;
-                return (p.Length > i && float.TryParse(p[i].Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out r)) ? r : 0f;
+                return (p.Length > i && float.TryParse(p[i].Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float r)) ? r : 0f;
             }
             return Parsed[s] = new Vector3(F(0), F(1), F(2));
         }
@@ -498,9 +497,8 @@ namespace TalmeNix
                 {
                     Content.BorrowVanilla(__instance);
                 }
-                catch (Exception ex)
+                catch (Exception error)
                 {
-                    Exception error = ex;
                     Plugin.Logger.LogError("Borrowing vanilla shotgun parts failed: " + error);
                 }
             }
@@ -772,7 +770,7 @@ namespace TalmeNix
                 tr.life = Mathf.Clamp(dist / 260f, 0.045f, 0.16f);
                 tr.lr.startWidth = width * 0.4f;
                 tr.lr.endWidth = width;
-                tr.lr.gameObject.SetActive(value: true);
+                tr.lr.gameObject.SetActive(true);
                 fx.live.Add(tr);
                 fx.Place(tr);
             }
@@ -803,7 +801,7 @@ namespace TalmeNix
                 {
                     if (tr.lr != null)
                     {
-                        tr.lr.gameObject.SetActive(value: false);
+                        tr.lr.gameObject.SetActive(false);
                         pool.Push(tr);
                     }
                     live.RemoveAt(i);
@@ -821,7 +819,7 @@ namespace TalmeNix
         /// </summary>
         public static void SoundAt(AudioClip clip, Vector3 pos, float volume, float maxDistance, float pitch = 1f)
         {
-            if (!(clip == null))
+            if (clip != null)
             {
                 Fx fx = Inst;
                 AudioSource free = null;
@@ -829,7 +827,7 @@ namespace TalmeNix
                 {
                     // Destroyed sources are passed over but stay in the list and count toward the
                     // 12.
-                    if (!(s == null) && !s.isPlaying)
+                    if (s != null && !s.isPlaying)
                     {
                         free = s;
                         break;
