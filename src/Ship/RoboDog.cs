@@ -282,12 +282,12 @@ namespace TalmeNix.Ship
             // Speed is measured from how far the transform moved, so clients get it from
             // interpolated motion too. A near-zero deltaTime reads as standing still instead of
             // dividing by zero.
-            float toMove = dt > 1e-5f ? (transform.position - lastPos).magnitude / dt : 0f;
+            float speed = dt > 1e-5f ? (transform.position - lastPos).magnitude / dt : 0f;
             lastPos = transform.position;
             // When docked it rides with the ship, and that movement would otherwise animate as
             // walking.
-            if (Docked.Value) toMove = 0f;
-            moveSpeed = Mathf.Lerp(moveSpeed, toMove, dt * 8f);
+            if (Docked.Value) speed = 0f;
+            moveSpeed = Mathf.Lerp(moveSpeed, speed, dt * 8f);
 
             // It folds down only when in Sit and nearly still. The blend moves at 2.2 per second,
             // so a full sit takes about 0.45 s.
@@ -304,12 +304,12 @@ namespace TalmeNix.Ship
             {
                 // Legs 0 and 1 are half a cycle ahead of legs 2 and 3, which pairs the diagonals.
                 float lift = phase + (i < 2 ? 0f : Mathf.PI);
-                float fixedWave = Mathf.Sin(lift) * 20f * moving;
+                float swing = Mathf.Sin(lift) * 20f * moving;
                 // pop is positive only in the half of the cycle where cos is positive. It lifts
                 // the knee up to 26 degrees and draws the hip back by half of that.
                 float pop = Mathf.Max(0f, Mathf.Cos(lift)) * 26f * moving;
                 // Fully sitting and still, the hip turns 25 degrees and the knee -50 degrees.
-                LookUi.Turn(hips[i], hipRest[i], hipAxis[i], fixedWave + 25f * down - pop * 0.5f);
+                LookUi.Turn(hips[i], hipRest[i], hipAxis[i], swing + 25f * down - pop * 0.5f);
                 LookUi.Turn(knees[i], kneeRest[i], kneeAxis[i], (-50f * down) + pop);
             }
 
@@ -441,13 +441,13 @@ namespace TalmeNix.Ship
             Keyboard kb = Keyboard.current;
             if (kb == null) return;
 
-            // goHome is true when it sits. A press sends sit = !goHome: a sitting dog is told to
-            // get up, and any other state is told to sit.
-            bool goHome = State.Value == Sit;
-            string doing = goHome ? "sitting" : State.Value == Return ? "returning to the ship" : "collecting scrap";
-            LookUi.Show(this, $"RoboDog: {doing}, cargo {cargo.Count}/{Capacity}", goHome ? "Get up : [C]" : "Sit : [C]");
+            // A press sends sit = !sitting: a sitting dog is told to get up, and any other state is
+            // told to sit.
+            bool sitting = State.Value == Sit;
+            string doing = sitting ? "sitting" : State.Value == Return ? "returning to the ship" : "collecting scrap";
+            LookUi.Show(this, $"RoboDog: {doing}, cargo {cargo.Count}/{Capacity}", sitting ? "Get up : [C]" : "Sit : [C]");
             // wasPressedThisFrame sends one RPC per press, from whichever peer is looking.
-            if (kb.cKey.wasPressedThisFrame) { Log(goHome ? "SEND get up" : "SEND sit"); CommandServerRpc(!goHome, (int)me.playerClientId); }
+            if (kb.cKey.wasPressedThisFrame) { Log(sitting ? "SEND get up" : "SEND sit"); CommandServerRpc(!sitting, (int)me.playerClientId); }
         }
 
         /// <summary>
@@ -458,7 +458,6 @@ namespace TalmeNix.Ship
         {
             if (dead) return;
 
-            StartOfRound sor = StartOfRound.Instance;
             // Getting up is refused unless the ship is landed.
             if (sit)
             {
@@ -801,8 +800,7 @@ namespace TalmeNix.Ship
             {
                 // The target is rechecked every frame, so an item a player grabs or one that
                 // drifts into a hazard is dropped at once.
-                bool take = Wanted(target);
-                if (!take) { Log("HOST target taken or gone"); target = null; nextThink = 0f; }
+                if (!Wanted(target)) { Log("HOST target taken or gone"); target = null; nextThink = 0f; }
             }
 
             // Choosing runs at most once a second.
@@ -855,18 +853,18 @@ namespace TalmeNix.Ship
                 // Progress is walking, crossing a link, or still calculating a path.
                 if (agent.velocity.sqrMagnitude > 0.04f || jumping || agent.pathPending) stuckSince = Time.time;
                 // The 3D distance from a point 0.4 m above its feet to the item.
-                float flatDist = Vector3.Distance(transform.position + Vector3.up * 0.4f, p);
+                float dist = Vector3.Distance(transform.position + Vector3.up * 0.4f, p);
                 // At the end of its path, as close as the agent will get.
                 bool adjacent = !agent.pathPending && agent.hasPath && agent.remainingDistance <= agent.stoppingDistance + 0.3f;
                 // Close by, or within reach and either at the end of its path or not moving any more.
-                if (flatDist < 1.8f || ((adjacent || Time.time - stuckSince > 1.5f) && flatDist < Cfg.Reach.Value))
+                if (dist < 1.8f || ((adjacent || Time.time - stuckSince > 1.5f) && dist < Cfg.Reach.Value))
                 {
                     // Picks up when within 1.8 m, or when within Reach and either at the end of
                     // its path or stalled for 1.5 s. For example, with Reach 3, an item 2.5 m off
                     // with the path finished is taken, and one 3.5 m off is not.
                     int slot = FreeSlot();
                     if (slot < 0) { GoHome(); return; }       // rack filled between the check and here
-                    Log($"HOST picking up {target.itemProperties.itemName} onto slot {slot + 1} from {flatDist:F1} m");
+                    Log($"HOST picking up {target.itemProperties.itemName} onto slot {slot + 1} from {dist:F1} m");
                     // Sent to every client, host included, so all peers parent the item to the
                     // same slot.
                     PickUpClientRpc(target.NetworkObject, slot);
@@ -874,13 +872,13 @@ namespace TalmeNix.Ship
                     return;
                 }
                 // It gives up only when it has stopped making progress, not at a time limit.
-                if (Time.time - stuckSince > StuckTimeout) { Skip($"stopped {flatDist:F1} m short of it"); return; }
+                if (Time.time - stuckSince > StuckTimeout) { Skip($"stopped {dist:F1} m short of it"); return; }
 
                 // A progress line in the log every 5 s while closing on a target.
                 if (Time.time >= nextTrace)
                 {
                     nextTrace = Time.time + TraceEvery;
-                    Log($"HOST on the way to {target.itemProperties.itemName}: at {transform.position}, {flatDist:F0} m to go, speed {agent.velocity.magnitude:F1}, path {agent.pathStatus}, link {jumping}");
+                    Log($"HOST on the way to {target.itemProperties.itemName}: at {transform.position}, {dist:F0} m to go, speed {agent.velocity.magnitude:F1}, path {agent.pathStatus}, link {jumping}");
                 }
             }
             else

@@ -124,7 +124,7 @@ namespace TalmeNix.Ship
             at.y = roof;
 
             // Configured offsets: x toward the wall, y up, z along the wall.
-            var nudge = ParseV(right ? Cfg.MountOffsetRight.Value : Cfg.MountOffsetLeft.Value);
+            var nudge = Parse(right ? Cfg.MountOffsetRight.Value : Cfg.MountOffsetLeft.Value);
             at += dir * nudge.x + Vector3.up * nudge.y + Vector3.Cross(Vector3.up, dir) * nudge.z;
 
             // Stored relative to the elevator.
@@ -134,8 +134,6 @@ namespace TalmeNix.Ship
             if (Plugin.Cfg.DebugLogging.Value)
                 Plugin.Logger.LogInfo($"[HMG mount {(right ? "right" : "left")}] interior bounds centre {b.center} size {b.size}, width axis {(xWide ? "X" : "Z")}, roof {roof:F2} ({found}), offset {nudge}, world {at}");
         }
-
-        private static Vector3 ParseV(string s) => Parse(s);
 
         private static Vector3 Parse(string s)
         {
@@ -269,7 +267,7 @@ namespace TalmeNix.Ship
             // Eye behind the sight, aim along the tube.
             var origin = elevation != null ? elevation.position : transform.position + transform.up * 1.6f;
             var cam = p.gameplayCamera.transform;
-            cam.position = origin + BarrelRot * ParseV(Cfg.SightOffset.Value);
+            cam.position = origin + BarrelRot * Parse(Cfg.SightOffset.Value);
             cam.rotation = BarrelRot;
         }
 
