@@ -18,12 +18,12 @@ using UnityEngine;
 
 namespace TalmeNix;
 
-/// <summary>Per-gun hold poses: the left and the right hand's placement relative to the gun, each with
+/// <summary>Per-gun hold poses: the right and the left hand's placement relative to the gun, each with
 /// its palm rotation and the local rotations of the ten finger segments.</summary>
 public static class HoldPoses
 {
     /// <summary>
-    /// Keyed by gun name, each entry builds a GunHold from two HandPose values, left hand first.
+    /// Keyed by gun name, each entry builds a GunHold from two HandPose values, right hand first.
     /// Each HandPose is a gun-local position, a gun-local palm rotation and ten finger rotations.
     /// Apply assigns finger rotation i to Arm.fingers[i], so each array must follow that order
     /// (finger1 base, finger1 .001, finger2 base, ...). Each array also needs at least ten entries
