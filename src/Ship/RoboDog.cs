@@ -546,7 +546,7 @@ namespace TalmeNix.Ship
             if (agent != null && agent.enabled && agent.isOnNavMesh) return true;
 
             // It has to be on walkable ground within 4 m before it moves.
-            if (!NavMesh.SamplePosition(transform.position, out NavMeshHit hit, 4f, NavMesh.AllAreas))
+            if (!NavMesh.SamplePosition(transform.position, out NavMeshHit hit, OffMeshSnap, NavMesh.AllAreas))
             { Log($"HOST no navmesh within 4 m of {transform.position}"); return false; }
 
             // It is moved onto the sampled point before the agent is added or enabled, so the

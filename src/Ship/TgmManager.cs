@@ -144,7 +144,7 @@ public class TgmManager : NetworkBehaviour
 
 	private bool Exists(int kind)
 	{
-		NetworkBehaviour inst = kind == DogKind ? (NetworkBehaviour)dog : hmgs[kind];
+		NetworkBehaviour inst = kind == DogKind ? dog : hmgs[kind];
 		// A piece exists only while it is referenced and its NetworkObject is spawned.
 		return inst != null && inst.NetworkObject != null && inst.NetworkObject.IsSpawned;
 	}
