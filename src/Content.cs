@@ -114,8 +114,8 @@ namespace TalmeNix
         private static readonly HashSet<uint> UsedHashes = new HashSet<uint>();
 
         /// <summary>
-        /// Cache for V; entries are never removed, so each distinct config string is parsed once
-        /// per run.
+        /// Cache for ParseVector; entries are never removed, so each distinct config string is
+        /// parsed once per run.
         /// </summary>
         private static readonly Dictionary<string, Vector3> Parsed = new Dictionary<string, Vector3>();
 
@@ -460,7 +460,7 @@ namespace TalmeNix
         /// unparsable parts become 0: '10, -5' gives (10, -5, 0) and 'a,1,2' gives (0, 1, 2).
         /// Results are cached by the exact string.
         /// </summary>
-        private static Vector3 V(string s)
+        private static Vector3 ParseVector(string s)
         {
             if (Parsed.TryGetValue(s, out var v))
             {
@@ -480,8 +480,8 @@ namespace TalmeNix
         /// </summary>
         public static void ApplyHold(Item item, GunConfig c)
         {
-            item.rotationOffset = V(c.HoldRotation.Value);
-            item.positionOffset = V(c.HoldPosition.Value);
+            item.rotationOffset = ParseVector(c.HoldRotation.Value);
+            item.positionOffset = ParseVector(c.HoldPosition.Value);
         }
 
         /// <summary>
